@@ -52,8 +52,9 @@ namespace Welsavio.Tests
             string[] full = Enumerable.Range(1, 200).Select(i => "old " + i).ToArray();
             File.WriteAllLines(logPath, full);
             new Logger();
-            Assert.Equal(full, File.ReadAllLines(logPath).Take(200));
-            Assert.Equal(202, File.ReadAllLines(logPath).Length);
+            string[] kept = File.ReadAllLines(logPath);
+            Assert.Equal(202, kept.Length);
+            Assert.Equal(full, kept.Take(200));
 
             string[] longer = Enumerable.Range(1, 201).Select(i => "old " + i).ToArray();
             File.WriteAllLines(logPath, longer);
