@@ -182,6 +182,8 @@ namespace Welsavio
                     }
                     else
                     {
+                        if (index == buffer.Length)
+                            Array.Resize(ref buffer, buffer.Length * 2);
                         buffer[index++] = (byte)b;
                     }
                 }
@@ -193,7 +195,7 @@ namespace Welsavio
 
         public bool Open(string portName)
         {
-            if (port == null)
+            if (port == null || !port.IsOpen)
             {
                 port = new SerialPort(portName);
                 port.ReadTimeout = 1000;
@@ -281,6 +283,8 @@ namespace Welsavio
 
         private void ReadSerialData(object sender, SerialDataReceivedEventArgs e)
         {
+            if (terminating)
+                return;
             var data = serial.ReadExisting();
 
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>

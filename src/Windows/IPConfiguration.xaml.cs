@@ -223,9 +223,11 @@ namespace Welsavio
             catch (System.UnauthorizedAccessException)
             {
                 logger.log("Unauthorized access while trying to open serial port");
+                return;
             }
             catch (System.IO.IOException)
             {
+                return;
             }
 
             App.serial.WriteLine("bulkip");

@@ -59,7 +59,7 @@ namespace Welsavio
             new Thread(() =>
             {
                 updateSerialPorts();
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
 
         private uint getPidVid(string port)
@@ -351,7 +351,7 @@ namespace Welsavio
             {
                 port.Open();
             }
-            catch (IOException)
+            catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
             {
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
