@@ -8,7 +8,7 @@ namespace Welsavio.Tests
         [Fact]
         public void OpenTriesAgainAfterPortFailedToOpen()
         {
-            // getIPconfig and saveIP_Click catch the IOException of a missing or busy port and go on
+            // getIPconfig, toggleWebconfig and saveIP_Click catch the IOException of a missing or busy port; the next click opens again
             string missingPort = Path.Combine(Path.GetTempPath(), "welsavio-no-such-port");
             Serial serial = new Serial();
 
