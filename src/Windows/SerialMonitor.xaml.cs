@@ -68,7 +68,7 @@ namespace Welsavio
                 serialMonitorWindow.AppendText(data);
                 if (_autoScroll)
                     serialMonitorWindow.ScrollToEnd();
-            }), new object[0]);
+            }));
         }
 
         private void closePort()
